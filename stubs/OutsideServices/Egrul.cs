@@ -1,0 +1,8 @@
+namespace OutsideServices;
+
+public static class EgrulService
+{
+    public static void MapEgrul(this WebApplication app)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace OutsideServices;
+
+public static class EsiaService
+{
+    public static void MapEsia(this WebApplication app)
+    {
+    }
+}
