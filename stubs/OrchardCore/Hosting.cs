@@ -3,6 +3,8 @@
 // request after IShellHost.ReleaseShellContextAsync. At first start it sets the site up: base URL,
 // the administrator from the settings, and the setup recipe.
 using System.Diagnostics;
+using System.Text.Encodings.Web;
+using System.Text.Unicode;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
@@ -124,6 +126,7 @@ namespace OrchardCore.Environment.Shell
             services.AddLogging();
             services.AddRouting();
             var mvc = services.AddControllersWithViews();
+            services.AddWebEncoders(o => o.TextEncoderSettings = new TextEncoderSettings(UnicodeRanges.All));
             services.Configure<RazorViewEngineOptions>(o => o.ViewLocationFormats.Add("/Views/{0}.cshtml"));
             services.AddAuthentication(o =>
                 {
