@@ -1,0 +1,75 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The program as the README starts it: the outside services' stand-in on 127.0.0.1 and the web
+/// program in-process, with its site data in a folder of its own.
+/// </summary>
+public sealed class ProgramFixture : IAsyncLifetime
+{
+    public WebApplication Outside { get; private set; }
+    public WebApplicationFactory<Program> Factory { get; private set; }
+
+    public async Task InitializeAsync()
+    {
+        Outside = OutsideServices.Program.Create("--urls", "http://127.0.0.1:0");
+        await Outside.StartAsync();
+        var url = Outside.Urls.First();
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
+            .UseSetting("OrchardCore:AppDataPath", Directory.CreateTempSubdirectory().FullName)
+            .UseSetting("OrchardCore:BaseUrl", "http://localhost")
+            .UseSetting("OrchardCore:EsiaUrl", url)
+            .UseSetting("OrchardCore:MssServiceConfig:Url", url + "/mss")
+            .UseSetting("OrchardCore:EgrulServiceConfig:Url", url + "/egrul"));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Factory.DisposeAsync();
+        await Outside.DisposeAsync();
+    }
+
+    public HttpClient Client() => Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    public static string Token(string html) => Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
+    /// <summary>Posts a form of the page to action, with the page's antiforgery token.</summary>
+    public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, string action, params (string, string)[] fields)
+    {
+        var token = Token(await client.GetStringAsync(page));
+        return await client.PostAsync(action, new FormUrlEncodedContent(
+            fields.Append(("__RequestVerificationToken", token)).Select(f => KeyValuePair.Create(f.Item1, f.Item2))));
+    }
+
+    public async Task<HttpClient> SignInAdminAsync()
+    {
+        var client = Client();
+        await PostFormAsync(client, "/Login", "/Login", ("userName", "admin"), ("password", "Admin-1234"));
+        return client;
+    }
+
+    /// <summary>Signs in with Госуслуги as the stand-in's person; returns the client and the program's last answer.</summary>
+    public async Task<(HttpClient Client, HttpResponseMessage Response)> SignInEsiaAsync(string person)
+    {
+        var client = Client();
+        var challenge = await PostFormAsync(client, "/Login", "/ExternalLogin", ("provider", "Esia"), ("returnUrl", "/Profile"));
+        using var esia = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var back = (await esia.GetAsync(challenge.Headers.Location + "&person=" + person)).Headers.Location;
+        var response = await client.GetAsync(back.PathAndQuery);
+        while (response.StatusCode == HttpStatusCode.Redirect && response.Headers.Location.OriginalString.StartsWith('/'))
+        {
+            response = await client.GetAsync(response.Headers.Location);
+        }
+        return (client, response);
+    }
+}
+
+[CollectionDefinition("Program")]
+public class ProgramCollection : ICollectionFixture<ProgramFixture>
+{
+}
