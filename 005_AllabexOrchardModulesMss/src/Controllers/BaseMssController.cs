@@ -1,12 +1,7 @@
-using Allabex.Orchard.Libs.MssDomainModels.Models.Response;
 using Allabex.Orchard.Libs.MssServiceClient;
-using Allabex.Orchard.Modules.Mss.Helpers;
 using Allabex.Orchard.Modules.Mss.Models;
-using Allabex.Orchard.Modules.Mss.Models.Enums;
 using Allabex.Orchard.Modules.Mss.Services;
 using Allabex.Orchard.Modules.Mss.ViewModels;
-using Allabex.Orchard.Modules.Mss.ViewModels.Request;
-using Allabex.Orchard.Modules.Mss.ViewModels.Response;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;

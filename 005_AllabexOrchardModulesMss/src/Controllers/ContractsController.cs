@@ -61,7 +61,7 @@ namespace Allabex.Orchard.Modules.Mss.Controllers
             RouteData routeData = new RouteData();
             // The pager links carry the search text so that paging keeps the current number
             // filter.
-            routeData.Values.Add("Options.Search", options.Number);
+            routeData.Values.Add("Options.Number", options.Number);
 
             // Total drives the number of pager links, so it must be the unpaged count, not the
             // size of this page.

@@ -71,7 +71,7 @@ namespace Allabex.Orchard.Modules.Mss.Controllers
 
             // Carries the title filter into the pager links so changing pages keeps the search.
             var routeData = new RouteData();
-            routeData.Values.Add("Options.Search", options.Title);
+            routeData.Values.Add("Options.Title", options.Title);
 
             var pagerShape = (await New.Pager(pager))
                 .TotalItemCount(result.Total)
