@@ -2,98 +2,33 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Allabex.Orchard.Libs.MssServiceClient;
 using Allabex.Orchard.Libs.MssServiceClient.Service;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests;
 
-/// <summary>The program with the Mss module, against the outside services stand-in; users sign in through ESIA.</summary>
-public class MssModuleFixture : IAsyncLifetime
+[Collection("Program")]
+public class MssModuleTests
 {
-    public WebApplication Outside { get; private set; }
-    public WebApplicationFactory<Program> Site { get; private set; }
-    private readonly List<WebApplicationFactory<Program>> sites = new();
+    private readonly ProgramFixture f;
 
-    public async Task InitializeAsync()
-    {
-        Outside = OutsideServices.Program.Create("--urls", "http://127.0.0.1:0");
-        await Outside.StartAsync();
-        Site = NewSite();
-    }
-
-    public async Task DisposeAsync()
-    {
-        sites.ForEach(s => s.Dispose());
-        await Outside.DisposeAsync();
-    }
-
-    /// <summary>A program with its own App_Data, its settings pointed at the stand-in, then the given ones.</summary>
-    public WebApplicationFactory<Program> NewSite(params (string Key, string Value)[] settings)
-    {
-        var url = Outside.Urls.First();
-        var site = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
-        {
-            foreach (var (key, value) in new[]
-                     {
-                         ("OrchardCore:AppDataPath", Directory.CreateTempSubdirectory("mss-tests").FullName), ("OrchardCore:EsiaUrl", url),
-                         ("OrchardCore:MssServiceConfig:Url", url + "/mss"), ("OrchardCore:EgrulServiceConfig:Url", url + "/egrul")
-                     }.Concat(settings))
-                builder.UseSetting(key, value);
-        });
-        sites.Add(site);
-        return site;
-    }
-
-    public static string PathOf(Uri uri) => uri.IsAbsoluteUri ? uri.PathAndQuery : uri.OriginalString;
-
-    public static string Token(string html) => Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-
-    public static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.Select(f => KeyValuePair.Create(f.Item1, f.Item2)));
-
-    /// <summary>A client signed in as the ESIA person (oid), or the administrator when person is null, or anonymous.</summary>
-    public async Task<HttpClient> SignIn(string person, WebApplicationFactory<Program> site = null, bool anonymous = false)
-    {
-        var client = (site ?? Site).CreateClient(new() { AllowAutoRedirect = false, BaseAddress = new Uri("https://localhost") });
-        if (anonymous) return client;
-        var token = Token(await client.GetStringAsync("/Login"));
-        if (person == null)
-        {
-            await client.PostAsync("/Login", Form(("userName", "admin"), ("password", "Admin-1234"), ("__RequestVerificationToken", token)));
-            return client;
-        }
-        var response = await client.PostAsync("/ExternalLogin", Form(("provider", "Esia"), ("returnUrl", "/mss"), ("__RequestVerificationToken", token)));
-        using var esia = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        response = await esia.GetAsync(response.Headers.Location + "&person=" + person);
-        while (response.Headers.Location is { } location && PathOf(location) != "/mss")
-            response = await client.GetAsync(PathOf(location));
-        return client;
-    }
-}
-
-public class MssModuleTests : IClassFixture<MssModuleFixture>
-{
-    private readonly MssModuleFixture f;
-
-    public MssModuleTests(MssModuleFixture fixture) => f = fixture;
+    public MssModuleTests(ProgramFixture fixture) => f = fixture;
 
     private static int Rows(string html) => Regex.Matches(html, "Contracts/Detail/").Count;
 
     [Fact]
     public async Task ProfilePageShowsTenantAndSavesContacts()
     {
-        var client = await f.SignIn("1000001");
+        var client = (await f.SignInEsiaAsync("1000001")).Client;
         foreach (var path in new[] { "/mss", "/mss/Home" })
-            Assert.Equal("/mss/Profile", MssModuleFixture.PathOf((await client.GetAsync(path)).Headers.Location));
+            Assert.Equal("/mss/Profile", ProgramFixture.PathOf((await client.GetAsync(path)).Headers.Location));
         var page = await client.GetStringAsync("/mss/Profile?arendatorId=101");
         Assert.Contains("Индивидуальный предприниматель Иванов Иван Иванович", page);
         Assert.Contains("<span class=\"fio\">Иванов Иван Иванович</span>", page);
 
-        page = await (await client.PostAsync("/mss/Profile", MssModuleFixture.Form(("arendatorId", "101"), ("Phone", "+7(900)111-11-11"),
-            ("Email", "new@example.ru"), ("__RequestVerificationToken", MssModuleFixture.Token(page))))).Content.ReadAsStringAsync();
+        page = await (await client.PostAsync("/mss/Profile", ProgramFixture.Form(("arendatorId", "101"), ("Phone", "+7(900)111-11-11"),
+            ("Email", "new@example.ru"), ("__RequestVerificationToken", ProgramFixture.Token(page))))).Content.ReadAsStringAsync();
         Assert.Contains("Сохранено", page);
         var mss = new ServiceCollection().AddLogging().AddMssServiceClient(new ConfigurationBuilder().AddInMemoryCollection(
                 new Dictionary<string, string> { ["MssServiceConfig:Url"] = f.Outside.Urls.First() + "/mss", ["MssServiceConfig:LicenseKey"] = "key" }).Build())
@@ -105,7 +40,7 @@ public class MssModuleTests : IClassFixture<MssModuleFixture>
     [Fact]
     public async Task ContractsListFiltersPagesAndRemembersTenant()
     {
-        var client = await f.SignIn("1000001");
+        var client = (await f.SignInEsiaAsync("1000001")).Client;
         var page = await client.GetStringAsync("/mss/contracts?arendatorId=102");
         Assert.Contains("ООО «Ромашка»</h1>", page);
         Assert.Equal(10, Rows(page));
@@ -129,7 +64,7 @@ public class MssModuleTests : IClassFixture<MssModuleFixture>
     [Fact]
     public async Task DetailAndBillsAreTheTenantsOwn()
     {
-        var client = await f.SignIn("1000001");
+        var client = (await f.SignInEsiaAsync("1000001")).Client;
         var page = await client.GetStringAsync("/mss/Contracts/Detail/10002?arendatorId=101");
         Assert.Contains("Договор № 01-00123/21", page);
         Assert.Contains("Платёжное поручение № 15", page);
@@ -148,7 +83,7 @@ public class MssModuleTests : IClassFixture<MssModuleFixture>
     [Fact]
     public async Task NotificationsFilterByTitleAndPage()
     {
-        var client = await f.SignIn("1000001");
+        var client = (await f.SignInEsiaAsync("1000001")).Client;
         var page = await client.GetStringAsync("/mss/notifications?arendatorId=102");
         Assert.Equal(10, Regex.Matches(page, "<tr><td>").Count);
         Assert.Contains("href=\"/mss/notifications?page=2\"", page);
@@ -161,23 +96,22 @@ public class MssModuleTests : IClassFixture<MssModuleFixture>
     [Fact]
     public async Task ErrorsAndDisabledPages()
     {
-        var anonymous = await f.SignIn(null, anonymous: true);
-        Assert.StartsWith("/Login", MssModuleFixture.PathOf((await anonymous.GetAsync("/mss/contracts")).Headers.Location));
-        var admin = await f.SignIn(null);
+        var anonymous = f.Client();
+        Assert.StartsWith("/Login", ProgramFixture.PathOf((await anonymous.GetAsync("/mss/contracts")).Headers.Location));
+        var admin = await f.SignInAdminAsync();
         foreach (var path in new[] { "/mss/Profile", "/mss/contracts", "/mss/notifications", "/mss/Contracts/Detail/10002" })
             Assert.Contains("Арендатор не найден", await admin.GetStringAsync(path));
 
         // MSS unreachable: the exception page; pages switched off are refused before calling it.
         var site = f.NewSite(("OrchardCore:MssServiceConfig:Url", "http://127.0.0.1:1/mss"),
             ("OrchardCore:MssServiceConfig:PrintBillDisable", "true"), ("OrchardCore:MssServiceConfig:NotificationsDisable", "true"));
-        var client = await f.SignIn("1000001", site);
+        var client = (await f.SignInEsiaAsync("1000001", site)).Client;
         var response = await client.GetAsync("/mss/contracts");
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Contains("<h1>Ошибка</h1>", await response.Content.ReadAsStringAsync());
         foreach (var path in new[] { "/mss/Contracts/PrintBill/10002?arendatorId=101", "/mss/notifications" })
         {
-            response = await client.GetAsync(path);
-            Assert.True(response.StatusCode == HttpStatusCode.Forbidden || MssModuleFixture.PathOf(response.Headers.Location).StartsWith("/Account/AccessDenied"), path);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(path)).StatusCode);
         }
     }
 
@@ -186,15 +120,15 @@ public class MssModuleTests : IClassFixture<MssModuleFixture>
     {
         async Task<string> Rules(HttpClient client) => await client.GetStringAsync("/Admin/Rules");
 
-        var page = await Rules(await f.SignIn("1000001"));
+        var page = await Rules((await f.SignInEsiaAsync("1000001")).Client);
         Assert.Contains("HasContractsCondition: <span class=\"holds\">выполняется", page);
         Assert.Contains("<h4>Есть договоры</h4>", page);
         Assert.Contains("У пользователя есть действующий договор аренды", page);
         Assert.Contains("Условие не имеет настроек", page);
-        page = await Rules(await f.SignIn("1000002"));
+        page = await Rules((await f.SignInEsiaAsync("1000002")).Client);
         Assert.Contains("<span class=\"fio\">Петров Пётр Петрович</span>", page);
         Assert.Contains("<span class=\"holds\">не выполняется", page);
-        Assert.Contains("<span class=\"holds\">не выполняется", await Rules(await f.SignIn(null, anonymous: true)));
-        Assert.Contains("<span class=\"fio\"></span>", await Rules(await f.SignIn(null)));
+        Assert.Contains("<span class=\"holds\">не выполняется", await Rules(f.Client()));
+        Assert.Contains("<span class=\"fio\"></span>", await Rules(await f.SignInAdminAsync()));
     }
 }

@@ -133,7 +133,15 @@ namespace OrchardCore.Environment.Shell
                     o.DefaultScheme = IdentityConstants.ApplicationScheme;
                     o.DefaultSignInScheme = IdentityConstants.ExternalScheme;
                 })
-                .AddCookie(IdentityConstants.ApplicationScheme, o => o.LoginPath = "/Login")
+                .AddCookie(IdentityConstants.ApplicationScheme, o =>
+                {
+                    o.LoginPath = "/Login";
+                    o.Events.OnRedirectToAccessDenied = context =>
+                    {
+                        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                        return Task.CompletedTask;
+                    };
+                })
                 .AddCookie(IdentityConstants.ExternalScheme);
             services.AddIdentityCore<IUser>();
             services.AddScoped<IAuthorizationHandler, PermissionHandler>();
