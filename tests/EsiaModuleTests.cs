@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Allabex.Cryptography.Exceptions;
 using Allabex.Orchard.Esia;
+using Allabex.Orchard.Esia.Configuration;
 using Allabex.Orchard.Esia.Models;
 using Allabex.Orchard.Esia.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,6 +106,13 @@ public class EsiaModuleTests
         await ProgramFixture.PostFormAsync(user, SettingsPage, SettingsPage, ("EsiaAuthenticationSettings.Mnemonic", "BY-USER"),
             ("EsiaAuthenticationSettings.CertificateThumbprint", Thumbprint));
         Assert.Contains("value=\"ALLABEX\"", await admin.GetStringAsync(SettingsPage));
+    }
+
+    [Fact]
+    public void EsiaOptions_ValidateWithoutAClientSecret_ButNotWithoutAClientId()
+    {
+        new EsiaOptions { ClientId = "ALLABEX", SignInScheme = "External" }.Validate("Esia");
+        Assert.Throws<ArgumentException>(() => new EsiaOptions { ClientId = "", SignInScheme = "External" }.Validate("Esia"));
     }
 
     [Fact]

@@ -34,4 +34,22 @@ public class EsiaOptions : OAuthOptions
 
         ClaimActions.MapJsonKey("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone", "mobile");
     }
+
+    /// <summary>
+    /// ESIA takes a signature of each request instead of a client secret, so the options validate
+    /// without one.
+    /// </summary>
+    public override void Validate()
+    {
+        var clientSecret = ClientSecret;
+        ClientSecret = nameof(ClientSecret);
+        try
+        {
+            base.Validate();
+        }
+        finally
+        {
+            ClientSecret = clientSecret;
+        }
+    }
 }
