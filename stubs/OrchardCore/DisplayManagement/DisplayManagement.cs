@@ -72,7 +72,7 @@ namespace OrchardCore.DisplayManagement.Views
             {
                 return Array.Empty<ShapeView>();
             }
-            return new[] { new ShapeView(_shapeType.Replace("__", "-").Replace('_', '.'), _model(), _prefix) };
+            return new[] { new ShapeView(_shapeType.Replace('_', '.'), _model(), _prefix) };
         }
     }
 
@@ -221,7 +221,5 @@ namespace OrchardCore.DisplayManagement
             result = this;
             return true;
         }
-
-        public override bool TryGetMember(GetMemberBinder binder, out object result) => Properties.TryGetValue(binder.Name, out result);
     }
 }
