@@ -70,6 +70,10 @@ public class EsiaModuleTests
         var (_, refused) = await _program.SignInEsiaAsync("1000003");
         Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
         Assert.Null(await EsiaUserAsync("1000003"));
+
+        var (other, foreign) = await _program.SignInEsiaAsync("1000002", returning: _program.Client());
+        Assert.Equal(HttpStatusCode.InternalServerError, foreign.StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await other.GetAsync("/Profile")).StatusCode);
     }
 
     [Fact]

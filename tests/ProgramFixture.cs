@@ -50,7 +50,7 @@ public sealed class ProgramFixture : IAsyncLifetime
     }
 
     public HttpClient Client(WebApplicationFactory<Program> site = null)
-        => (site ?? Factory).CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        => (site ?? Factory).CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("https://localhost") });
 
     public static string PathOf(Uri uri) => uri.IsAbsoluteUri ? uri.PathAndQuery : uri.OriginalString;
 
@@ -72,13 +72,14 @@ public sealed class ProgramFixture : IAsyncLifetime
         return client;
     }
 
-    /// <summary>Signs in with Госуслуги as the stand-in's person; returns the client and the program's last answer.</summary>
-    public async Task<(HttpClient Client, HttpResponseMessage Response)> SignInEsiaAsync(string person, WebApplicationFactory<Program> site = null)
+    /// <summary>Signs in with Госуслуги as the stand-in's person; returns the client (or the returning one, which comes back instead) and the program's last answer.</summary>
+    public async Task<(HttpClient Client, HttpResponseMessage Response)> SignInEsiaAsync(string person, WebApplicationFactory<Program> site = null, HttpClient returning = null)
     {
         var client = Client(site);
         var challenge = await PostFormAsync(client, "/Login", "/ExternalLogin", ("provider", "Esia"), ("returnUrl", "/Profile"));
         using var esia = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var back = (await esia.GetAsync(challenge.Headers.Location + "&person=" + person)).Headers.Location;
+        client = returning ?? client;
         var response = await client.GetAsync(back.PathAndQuery);
         while (response.StatusCode == HttpStatusCode.Redirect && response.Headers.Location.OriginalString.StartsWith('/'))
         {

@@ -296,7 +296,7 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
 
     protected override bool ValidateCorrelationId(AuthenticationProperties properties)
     {
-        return true;
+        return base.ValidateCorrelationId(properties);
     }
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()

@@ -29,8 +29,7 @@ public class EsiaOptions : OAuthOptions
         ClaimActions.MapJsonKey("esia_status", "status");
         ClaimActions.MapJsonKey("esia_ogrns", "ogrns");
 
-        ClaimActions.MapJsonKey("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress", "email",
-            "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+        ClaimActions.MapJsonKey("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress", "email");
 
         ClaimActions.MapJsonKey("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone", "mobile");
     }
