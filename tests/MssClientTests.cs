@@ -2,6 +2,7 @@ using Allabex.Orchard.Libs.MssDomainModels;
 using Allabex.Orchard.Libs.MssServiceClient;
 using Allabex.Orchard.Libs.MssServiceClient.Service;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -14,11 +15,19 @@ public class MssClientTests : IAsyncLifetime
 {
     private WebApplication app;
     private int requests;
+    private int failing;
 
     public async Task InitializeAsync()
     {
         app = OutsideServices.Program.Create("--urls", "http://127.0.0.1:0");
-        app.Use((context, next) => { Interlocked.Increment(ref requests); return next(); });
+        app.Use((context, next) =>
+        {
+            Interlocked.Increment(ref requests);
+            if (Interlocked.Decrement(ref failing) < 0)
+                return next();
+            context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+            return Task.CompletedTask;
+        });
         await app.StartAsync();
     }
 
@@ -100,11 +109,22 @@ public class MssClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ErrorAnswerGivesEmptyResults()
+    public async Task ErrorAnswerGivesEmptyResults_AndIsNotCached()
     {
         // The stand-in refuses a statement with neither SNILS nor OGRN.
         Assert.Empty(await Client().GetContractsBySnils(""));
         Assert.Empty(await Client().GetNotificationsByOgrn(""));
+
+        var client = Client();
+        failing = 4;
+        Assert.Empty(await client.GetContractsBySnils("12345678901"));
+        Assert.Empty(await client.GetContractsByOgrn("1027700000001"));
+        Assert.Empty(await client.GetNotificationsBySnils("12345678901"));
+        Assert.Empty(await client.GetNotificationsByOgrn("1027700000001"));
+        Assert.Equal(3, (await client.GetContractsBySnils("12345678901")).Count);
+        Assert.Equal(13, (await client.GetContractsByOgrn("1027700000001")).Count);
+        Assert.NotEmpty(await client.GetNotificationsBySnils("12345678901"));
+        Assert.Equal(12, (await client.GetNotificationsByOgrn("1027700000001")).Count);
     }
 
     [Fact]

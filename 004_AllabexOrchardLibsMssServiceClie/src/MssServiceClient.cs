@@ -54,9 +54,9 @@ public class MssServiceClient : IMssServiceClient
         // still be served without a network call.
         var response = await mssServiceHttpClient.FetchDataAsync<ContractServiceResponseRow>(request);
         contracts = getContractsFromResponse(response);
-        // The result is cached even when the service reported an error, because the response's
-        // Error flag is not checked here and an empty list is stored.
-        await mssServiceCache.SetContractsAsync("snils", snils, contracts);
+        // An error answer is not cached, so the next call asks the service again.
+        if (!response.Error)
+            await mssServiceCache.SetContractsAsync("snils", snils, contracts);
         return contracts;
     }
 
@@ -78,7 +78,8 @@ public class MssServiceClient : IMssServiceClient
         };
         var response = await mssServiceHttpClient.FetchDataAsync<ContractServiceResponseRow>(request);
         contracts = getContractsFromResponse(response);
-        await mssServiceCache.SetContractsAsync("ogrn", ogrn, contracts);
+        if (!response.Error)
+            await mssServiceCache.SetContractsAsync("ogrn", ogrn, contracts);
         return contracts;
     }
 
@@ -154,7 +155,8 @@ public class MssServiceClient : IMssServiceClient
         };
         var response = await mssServiceHttpClient.FetchDataAsync<NotificationServiceResponseRow>(request);
         notifications = getNotificationsFromResponse(response);
-        await mssServiceCache.SetNotificationsAsync("snils", snils, notifications);
+        if (!response.Error)
+            await mssServiceCache.SetNotificationsAsync("snils", snils, notifications);
         return notifications;
     }
 
@@ -176,7 +178,8 @@ public class MssServiceClient : IMssServiceClient
         };
         var response = await mssServiceHttpClient.FetchDataAsync<NotificationServiceResponseRow>(request);
         notifications = getNotificationsFromResponse(response);
-        await mssServiceCache.SetNotificationsAsync("ogrn", ogrn, notifications);
+        if (!response.Error)
+            await mssServiceCache.SetNotificationsAsync("ogrn", ogrn, notifications);
         return notifications;
     }
 
