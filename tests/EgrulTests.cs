@@ -53,6 +53,10 @@ public class EgrulTests : IAsyncLifetime
             (byInn.Name, byInn.ShortName, byInn.Ogrn, byInn.Inn, byInn.Cpp));
         Assert.Equal(("АО «Василёк»", "7701000002", "770101002"), (byOgrn.ShortName, byOgrn.Inn, byOgrn.Cpp));
         Assert.Equal(2, sent);
+
+        // A sole trader has no KPP: its cell is null.
+        var trader = await egrul.GetOrgInfoByOgrnAsync("304770000000011");
+        Assert.Equal(("ИП Иванов И. И.", null), (trader.ShortName, trader.Cpp));
     }
 
     [Fact]

@@ -79,10 +79,11 @@ namespace Allabex.Orchard.Libs.EgrulServiceClient.Models
                     }
 
                     // The type is the text after the last colon. For "System.String" the cell is
-                    // converted with ToString, and any other type assigns the raw cell object.
+                    // converted with ToString (a null cell stays null), and any other type assigns
+                    // the raw cell object.
                     var type = mapName?.Split(':')?.LastOrDefault();
                     var column
-                        = type == "System.String" ? firstData.Rows[0][indexOfColumn].ToString() : firstData.Rows[0][indexOfColumn];
+                        = type == "System.String" ? firstData.Rows[0][indexOfColumn]?.ToString() : firstData.Rows[0][indexOfColumn];
                     property.SetValue(orgInfo, column);
                 }
             }
