@@ -56,6 +56,7 @@ public class MssModuleTests
         Assert.Equal(4, Rows(await client.GetStringAsync("/mss/contracts?Options.Number=М-01")));
         Assert.Equal(1, Rows(await client.GetStringAsync("/mss/contracts?Options.Number=%2201-00301/18%22")));
         Assert.Equal(0, Rows(await client.GetStringAsync("/mss/contracts?Options.Number=%2201-00301%22")));
+        Assert.Equal(0, Rows(await client.GetStringAsync("/mss/contracts?Options.Number=%22")));
         Assert.Equal(2, Rows(await client.GetStringAsync("/mss/contracts?Options.Type=Аренда земельного участка&Options.Status=Действует")));
         Assert.Contains("ИП Иванов И. И.</h1>", await client.GetStringAsync("/mss/contracts?arendatorId=101"));
         Assert.Contains("ИП Иванов И. И.</h1>", await client.GetStringAsync("/mss/contracts"));

@@ -175,8 +175,8 @@ namespace Allabex.Orchard.Modules.Mss.Services
         public async Task<Contract> GetContractAsync(Arendator arendator, string id)
         {
             // The index is taken from the trailing digits after the last hyphen, e.g. "x-7" gives
-            // 7; "x-" matches but yields an empty group.
-            Match match = Regex.Match(id, "-(\\d*)$");
+            // 7; "x-" does not match.
+            Match match = Regex.Match(id, "-(\\d+)$");
             if (!match.Success)
             {
                 throw new ArgumentException("Некорректный параметр", nameof(id));

@@ -138,7 +138,7 @@ namespace Allabex.Orchard.Modules.Mss.Services
                                 var numberFilterEmpty = true;
                                 // A number wrapped in double quotes requires an exact match, with
                                 // or without the quotes; otherwise a substring match is used.
-                                if (options.Number.StartsWith('\"') && options.Number.EndsWith('\"'))
+                                if (options.Number.Length > 1 && options.Number.StartsWith('\"') && options.Number.EndsWith('\"'))
                                 {
                                     if (result.Number == options.Number.Substring(1, options.Number.Length - 2) || result.Number == options.Number)
                                         numberFilterEmpty = false;
