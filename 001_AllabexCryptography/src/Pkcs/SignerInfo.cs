@@ -40,17 +40,26 @@ namespace Allabex.Cryptography.Pkcs
                 throw new CryptographicException(CApi.GetLastError());
             }
 
-            // The whole buffer is passed as the final block, so the message is decoded in one
-            // call.
-            if (!CApi.CryptMsgUpdate(cryptMsgHandle, encoded, (uint)encoded.Length, true))
+            try
             {
-                throw new CryptographicException(CApi.GetLastError());
-            }
+                // The whole buffer is passed as the final block, so the message is decoded in one
+                // call.
+                if (!CApi.CryptMsgUpdate(cryptMsgHandle, encoded, (uint)encoded.Length, true))
+                {
+                    throw new CryptographicException(CApi.GetLastError());
+                }
 
-            // Only signed messages are accepted; enveloped or data-only content is rejected here.
-            if (CApi.CMSG_SIGNED != PkcsUtils.GetMessageType(cryptMsgHandle))
+                // Only signed messages are accepted; enveloped or data-only content is rejected here.
+                if (CApi.CMSG_SIGNED != PkcsUtils.GetMessageType(cryptMsgHandle))
+                {
+                    throw new CryptographicException(CApi.CRYPT_E_INVALID_MSG_TYPE);
+                }
+            }
+            catch
             {
-                throw new CryptographicException(CApi.CRYPT_E_INVALID_MSG_TYPE);
+                // The message is closed here, as no instance is left to dispose of it.
+                CApi.CryptMsgClose(cryptMsgHandle);
+                throw;
             }
 
             return cryptMsgHandle;
