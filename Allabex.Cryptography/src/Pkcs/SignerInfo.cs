@@ -70,45 +70,38 @@ namespace Allabex.Cryptography.Pkcs
         /// </summary>
         public ICollection<string> GetCertSubjects()
         {
-            var cSignerCount = 0u;
-
             // The count is a single DWORD, so the buffer size passed in is four bytes.
-            var pcbData = (uint)Marshal.SizeOf(typeof(uint));
-            if (!CApi.CryptMsgGetParam(_cryptMsgHandle, CMSG_CERT_COUNT_PARAM, 0, out cSignerCount, ref pcbData))
+            var pcbData = (uint)Marshal.SizeOf<uint>();
+            if (!CApi.CryptMsgGetParam(_cryptMsgHandle, CMSG_CERT_COUNT_PARAM, 0, out var cCertCount, ref pcbData))
             {
                 throw new CryptographicException(CApi.GetLastError());
             }
 
             // A message that carries no certificates yields an empty list rather than an error.
-            if (cSignerCount < 1)
+            if (cCertCount < 1)
             {
                 return new List<string>();
             }
 
             var result = new List<string>();
-            // The index runs over the certificates stored in the message, not over the signer
-            // records.
-            for (uint dwSignerIndex = 0; dwSignerIndex < cSignerCount; dwSignerIndex++)
+            for (uint dwCertIndex = 0; dwCertIndex < cCertCount; dwCertIndex++)
             {
-                var cbData = 0u;
-
-                var certContext= new byte[0];
-                PkcsUtils.GetParam(_cryptMsgHandle, CMSG_CERT_PARAM, dwSignerIndex, out certContext, out cbData);
+                PkcsUtils.GetParam(_cryptMsgHandle, CMSG_CERT_PARAM, dwCertIndex, out var certEncoded, out var cbData);
 
                 // A certificate slot that comes back with zero bytes is skipped, so the result can
                 // be shorter than the count.
                 if (cbData >= 1)
                 {
-                    var signerCert = CApi.CertCreateCertificateContext(CApi.X509_ASN_ENCODING | CApi.PKCS_7_ASN_ENCODING, certContext, cbData);
-                    if (signerCert == IntPtr.Zero)
+                    var pCertContext = CApi.CertCreateCertificateContext(CApi.X509_ASN_ENCODING | CApi.PKCS_7_ASN_ENCODING, certEncoded, cbData);
+                    if (pCertContext == IntPtr.Zero)
                     {
                         throw new CryptographicException(CApi.GetLastError());
                     }
 
                     try
                     {
-                        var pCertContext = (CApi.CERT_CONTEXT)Marshal.PtrToStructure(signerCert, typeof(CApi.CERT_CONTEXT));
-                        var info = (CApi.CERT_INFO)Marshal.PtrToStructure(pCertContext.pCertInfo, typeof(CApi.CERT_INFO));
+                        var certContext = Marshal.PtrToStructure<CApi.CERT_CONTEXT>(pCertContext);
+                        var info = Marshal.PtrToStructure<CApi.CERT_INFO>(certContext.pCertInfo);
                         // The reverse flag gives the name parts in the reverse of their encoded
                         // order.
                         var subject = PkcsUtils.CertNameDecode(info.Subject, CERT_X500_NAME_STR | CERT_NAME_STR_REVERSE_FLAG);
@@ -118,7 +111,7 @@ namespace Allabex.Cryptography.Pkcs
                     {
                         // The context is freed even when reading the subject throws, so no handle
                         // leaks per certificate.
-                        CApi.CertFreeCertificateContext(signerCert);
+                        CApi.CertFreeCertificateContext(pCertContext);
                     }
                 }
             }
@@ -138,7 +131,6 @@ namespace Allabex.Cryptography.Pkcs
 
         public void Dispose()
         {
-            var _ = _cryptMsgHandle;
             // Clearing the handle after closing it makes a second Dispose call do nothing.
             if (_cryptMsgHandle != IntPtr.Zero)
             {

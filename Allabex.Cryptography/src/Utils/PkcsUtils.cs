@@ -16,7 +16,7 @@ namespace Allabex.Cryptography.Utils
         /// </summary>
         public static uint GetMessageType(IntPtr cryptMsgHandle)
         {
-            var pcbData = (uint)Marshal.SizeOf(typeof(uint));
+            var pcbData = (uint)Marshal.SizeOf<uint>();
             if (!CApi.CryptMsgGetParam(cryptMsgHandle, CMSG_TYPE_PARAM, 0, out uint type, ref pcbData))
             {
                 throw new CryptographicException(CApi.GetLastError());
