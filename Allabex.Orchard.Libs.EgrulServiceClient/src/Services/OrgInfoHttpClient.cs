@@ -48,13 +48,12 @@ namespace Allabex.Orchard.Libs.EgrulServiceClient.Services
             var formData = new FormUrlEncodedContent(
                 new[] { new KeyValuePair<string, string>("identifier", identifierRequestString) });
 
-            OrgInfoResponse response = null;
             var httpResponse = await httpClient.PostAsync(url, formData);
             // A non-success status, or a body that deserializes to null, both end in
             // HttpRequestException. This method never returns null.
             if (httpResponse.IsSuccessStatusCode)
             {
-                response = await JsonSerializer.DeserializeAsync<OrgInfoResponse>(httpResponse.Content.ReadAsStream());
+                var response = await JsonSerializer.DeserializeAsync<OrgInfoResponse>(httpResponse.Content.ReadAsStream());
                 if (response != null)
                 {
                     return response;
