@@ -90,9 +90,8 @@ public class MssServiceClient : IMssServiceClient
     {
         // Unlike the contract and letter lookups, profile lookups bypass the client cache and rely
         // only on the HTTP-level cache.
-        Arendator? arendator = null;
         if (string.IsNullOrWhiteSpace(snils))
-            return arendator;
+            return null;
         var request = new ServiceRequestObject
         {
             Guid = Guid.NewGuid(),
@@ -106,16 +105,13 @@ public class MssServiceClient : IMssServiceClient
         };
         var response =
             await mssServiceHttpClient.FetchDataAsync<ArendatorServiceResponseRow>(request);
-        arendator = getArendatorFromResponse(response);
-
-        return arendator;
+        return getArendatorFromResponse(response);
     }
 
     public async Task<Arendator?> GetArendatorInfoByOgrn(string ogrn)
     {
-        Arendator? arendator = null;
         if (string.IsNullOrWhiteSpace(ogrn))
-            return arendator;
+            return null;
         var request = new ServiceRequestObject
         {
             Guid = Guid.NewGuid(),
@@ -129,8 +125,7 @@ public class MssServiceClient : IMssServiceClient
         };
         var response =
             await mssServiceHttpClient.FetchDataAsync<ArendatorServiceResponseRow>(request);
-        arendator = getArendatorFromResponse(response);
-        return arendator;
+        return getArendatorFromResponse(response);
     }
 
     /// <summary>
@@ -216,7 +211,7 @@ public class MssServiceClient : IMssServiceClient
                 var notification = new Notification
                 {
                     Id = msgRow.link,
-                    Sended = parseData(msgRow.sent_at),
+                    Sended = parseDate(msgRow.sent_at),
                     Theme = msgRow.theme,
                     Text = msgRow.text
                 };
@@ -288,12 +283,12 @@ public class MssServiceClient : IMssServiceClient
                     Type = row.a_type_n,
                     Mode = row.mode,
                     Number = row.a_number,
-                    Date = parseData(row.a_date),
+                    Date = parseDate(row.a_date),
                     Status = row.a_status_name,
                     PayPeriod = row.nach_p_name,
-                    DateStart = parseData(row.a_date_b),
-                    DateEnd = parseData(row.a_date_e),
-                    DateCancel = parseData(row.a_date_canc),
+                    DateStart = parseDate(row.a_date_b),
+                    DateEnd = parseDate(row.a_date_e),
+                    DateCancel = parseDate(row.a_date_canc),
                     Landlord = row.corr_n2,
                     AboutObject = row.obj_n,
                     AboutArea = row.area,
@@ -343,7 +338,7 @@ public class MssServiceClient : IMssServiceClient
                     Id = row.link,
                     ContractId = row.pcLink,
                     OperationType = row.otype,
-                    Date = parseData(row.rdate),
+                    Date = parseDate(row.rdate),
                     Note = row.dnote,
                     Period = row.period,
                     SumA = row.sum_a,
@@ -363,7 +358,7 @@ public class MssServiceClient : IMssServiceClient
     /// </summary>
     /// <param name="yyyymmdd">Дата в формате ЗЭД yyyyMMdd</param>
     /// <returns>DateTime</returns>
-    private DateTime? parseData(string yyyymmdd)
+    private DateTime? parseDate(string yyyymmdd)
     {
         DateTime result;
         if (DateTime.TryParseExact(yyyymmdd, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))

@@ -54,9 +54,9 @@ internal class MssServiceHttpClient : IMssServiceHttpClient
     /// One semaphore per cache key so concurrent identical requests run one at a time and later
     /// ones can hit the cache.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, SemaphoreSlim> CacheSemaphors = new();
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> CacheSemaphores = new();
     private readonly HttpClient httpClient;
-    private readonly Microsoft.Extensions.Logging.ILogger logger;
+    private readonly ILogger logger;
     private readonly IMemoryCache memoryCache;
     private readonly MssServiceConfig mssServiceConfig;
 
@@ -88,7 +88,7 @@ internal class MssServiceHttpClient : IMssServiceHttpClient
     {
         var cacheKey = requestObject.GetCacheKey();
 
-        var semaphore = CacheSemaphors.GetOrAdd(
+        var semaphore = CacheSemaphores.GetOrAdd(
             cacheKey,
             (k) => new SemaphoreSlim(1, 1)
         );
@@ -140,7 +140,7 @@ internal class MssServiceHttpClient : IMssServiceHttpClient
             // The semaphore is removed after release, so a later caller can create a new one for
             // the same key while a waiter still holds the old one; serialization is then
             // per-semaphore, not strictly per key.
-            CacheSemaphors.TryRemove(cacheKey, out var _);
+            CacheSemaphores.TryRemove(cacheKey, out var _);
         }
         return ret;
     }
@@ -157,7 +157,7 @@ internal class MssServiceHttpClient : IMssServiceHttpClient
             { "dataSourceType", mssServiceConfig.DataSourceType },
             { "password", mssServiceConfig.Password },
             { "userName", mssServiceConfig.UserName },
-            { "data", Convert.ToBase64String(Pack2(Encoding.UTF8.GetBytes(data))) }
+            { "data", Convert.ToBase64String(PackToArray(Encoding.UTF8.GetBytes(data))) }
         });
 
         logger.LogInformation($"dbServer: {mssServiceConfig.DbServer}, dbName: {mssServiceConfig.DbName}, userName: {mssServiceConfig.UserName}");
@@ -215,7 +215,7 @@ internal class MssServiceHttpClient : IMssServiceHttpClient
         return ms;
     }
 
-    public byte[] Pack2(byte[] bytes)
+    public byte[] PackToArray(byte[] bytes)
     {
         using var ms = Pack(bytes);
         return ms.ToArray();
