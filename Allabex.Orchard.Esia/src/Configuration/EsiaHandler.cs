@@ -74,9 +74,9 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
                     $"(org) An error occurred when retrieving Esia user information ({userOrgsResponse.StatusCode}). Please check if the authentication information is correct in the corresponding Esia Application.");
             }
 
-            var orgpf = await userOrgsResponse.Content.ReadAsStringAsync();
-            this.Logger.LogInformation("Ответ от ЕСИА при запросе roles: " + orgpf);
-            var userOrgsNode = JsonNode.Parse(orgpf);
+            var userOrgsJson = await userOrgsResponse.Content.ReadAsStringAsync();
+            this.Logger.LogInformation("Ответ от ЕСИА при запросе roles: " + userOrgsJson);
+            var userOrgsNode = JsonNode.Parse(userOrgsJson);
             payloadNode.Add("roles", userOrgsNode);
 
             // Если пользователь является руководителем организаций или
@@ -91,9 +91,7 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
                     var admin = System.Convert.ToBoolean(element["admin"]?.ToString());
                     var chief = System.Convert.ToBoolean(element["chief"]?.ToString());
                     var active = System.Convert.ToBoolean(element["active"]?.ToString());
-                    var ogrn = System.Convert.ToString(element["ogrn"]?.ToString());
-                    var oid_org = System.Convert.ToString(element["oid"]?.ToString());
-                    var orgname = System.Convert.ToString(element["fullName"]?.ToString());
+                    var ogrn = element["ogrn"]?.ToString();
                     if (active && (admin || chief)) orgs.Add(ogrn);
                 }
             }
@@ -102,23 +100,23 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
         }
 
         // info fields (phone, email)
-        var userAdminCommonRequest = new HttpRequestMessage(HttpMethod.Get,
+        var userContactsRequest = new HttpRequestMessage(HttpMethod.Get,
             this.Options.UserInformationEndpoint + oid + "/ctts?embed=(elements)");
-        userAdminCommonRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
-        var userAdminCommonResponse = await Backchannel.SendAsync(userAdminCommonRequest, this.Context.RequestAborted);
-        if (!userAdminCommonResponse.IsSuccessStatusCode)
+        userContactsRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
+        var userContactsResponse = await Backchannel.SendAsync(userContactsRequest, this.Context.RequestAborted);
+        if (!userContactsResponse.IsSuccessStatusCode)
         {
             throw new HttpRequestException(
-                $"(ctts) An error occurred when retrieving Esia user information ({userAdminCommonResponse.StatusCode}). Please check if the authentication information is correct in the corresponding Esia Application.");
+                $"(ctts) An error occurred when retrieving Esia user information ({userContactsResponse.StatusCode}). Please check if the authentication information is correct in the corresponding Esia Application.");
         }
         
-        var prf =  await userAdminCommonResponse.Content.ReadAsStringAsync();
-        this.Logger.LogInformation("Ответ от ЕСИА при запросе ctts: " + prf);
+        var userContactsJson =  await userContactsResponse.Content.ReadAsStringAsync();
+        this.Logger.LogInformation("Ответ от ЕСИА при запросе ctts: " + userContactsJson);
 
-        var userAdminCommonNode = JsonNode.Parse(prf);
-        if (userAdminCommonNode is not null && userAdminCommonNode["elements"] is JsonArray)
+        var userContactsNode = JsonNode.Parse(userContactsJson);
+        if (userContactsNode is not null && userContactsNode["elements"] is JsonArray)
         {
-            foreach (var ctt in userAdminCommonNode["elements"].AsArray())
+            foreach (var ctt in userContactsNode["elements"].AsArray())
             {
                 var o = ctt.AsObject();
                 if (o.TryGetPropertyValue("type", out var typeCtt) &&
@@ -170,9 +168,7 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
         //  token_type = "Bearer"
         //  
         
-        DateTime now = DateTime.Now;
-        now = now.ToUniversalTime();
-        var ts = now.ToString("yyyy.MM.dd HH:mm:ss +0000");
+        var ts = DateTime.Now.ToUniversalTime().ToString("yyyy.MM.dd HH:mm:ss +0000");
         var scope = string.Join(" ", this.Options.Scope);
         var state = Options.StateDataFormat.Protect(context.Properties);
         var secret = esiaSignService.SignText(this.Options.CertificateThumbprint, scope + ts + this.Options.ClientId + state);
@@ -207,10 +203,10 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
         var response = await Backchannel.SendAsync(requestMessage, this.Context.RequestAborted);
         if (response.IsSuccessStatusCode)
         {
-            var prft = await response.Content.ReadAsStringAsync(); 
+            var tokenJson = await response.Content.ReadAsStringAsync(); 
             this.Logger.LogInformation("Получен ответ от ЕСИА при запросе токена.");
 
-            var payload = JsonDocument.Parse(prft);
+            var payload = JsonDocument.Parse(tokenJson);
 
             if (payload.RootElement.TryGetProperty("error", out var error))
             {
@@ -257,14 +253,12 @@ public class EsiaHandler : OAuthHandler<EsiaOptions>
 
         //Append signature and timestamp to targeturl
         
-        DateTime now = DateTime.Now;
-        now = now.ToUniversalTime();
-        var ts = now.ToString("yyyy.MM.dd HH:mm:ss +0000");
+        var ts = DateTime.Now.ToUniversalTime().ToString("yyyy.MM.dd HH:mm:ss +0000");
 
-        var myUri = new Uri(targetUrl);
+        var targetUri = new Uri(targetUrl);
 
 
-        var queryParams = System.Web.HttpUtility.ParseQueryString(myUri.Query);
+        var queryParams = System.Web.HttpUtility.ParseQueryString(targetUri.Query);
 
         string scopeValue = queryParams["scope"];
         string stateValue = queryParams["state"];

@@ -15,9 +15,9 @@ public class EsiaAuthenticationSettingsStep : IRecipeStepHandler
 {
     private readonly IEsiaAuthenticationService _esiaAuthenticationService;
 
-    public EsiaAuthenticationSettingsStep(IEsiaAuthenticationService esiaLoginService)
+    public EsiaAuthenticationSettingsStep(IEsiaAuthenticationService esiaAuthenticationService)
     {
-        _esiaAuthenticationService = esiaLoginService;
+        _esiaAuthenticationService = esiaAuthenticationService;
     }
 
     public async Task ExecuteAsync(RecipeExecutionContext context)
