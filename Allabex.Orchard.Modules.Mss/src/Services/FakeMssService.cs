@@ -198,9 +198,9 @@ namespace Allabex.Orchard.Modules.Mss.Services
             using (var sha256 = SHA256.Create())
             {
                 var key = arendator.Ogrn + arendator.Snils;
-                var hashool = sha256.ComputeHash(Encoding.UTF8.GetBytes(key));
+                var hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(key));
                 // Math.Abs throws OverflowException if the four bytes read as int.MinValue.
-                var ret = Math.Abs(BitConverter.ToInt32(hashool));
+                var ret = Math.Abs(BitConverter.ToInt32(hash));
                 cacheArendatorUid[arendator] = ret;
                 return ret;
             }

@@ -97,7 +97,7 @@ namespace Allabex.Orchard.Modules.Mss.Services
         {
             limit = Math.Max(1, Math.Min(limit, 100));
 
-            var contracts = await getGontractsByArendatorAsync(arendator);
+            var contracts = await getContractsByArendatorAsync(arendator);
             var ret = new ContractsBunch
             {
                 Start = start,
@@ -166,7 +166,7 @@ namespace Allabex.Orchard.Modules.Mss.Services
                 ret.Contracts = contracts.Skip(ret.Start).Take(ret.Limit).ToList();
             }
 
-            return await Task.FromResult(ret);
+            return ret;
         }
 
         /// <summary>
@@ -175,10 +175,10 @@ namespace Allabex.Orchard.Modules.Mss.Services
         /// </summary>
         public async Task<Contract> GetContractAsync(Arendator arendator, long id)
         {
-            var contracts = await getGontractsByArendatorAsync(arendator);
-            return await Task.FromResult(contracts
+            var contracts = await getContractsByArendatorAsync(arendator);
+            return contracts
                 .Where(x => x.Id == id)
-                .FirstOrDefault());
+                .FirstOrDefault();
         }
 
         public async Task<NotificationsBunch> GetNotificationsBunchAsync(Arendator arendator, int start = 0, int limit = 0, NotificationListOptions options = null)
@@ -218,7 +218,7 @@ namespace Allabex.Orchard.Modules.Mss.Services
                 ret.Notifications = notifications.Skip(ret.Start).Take(ret.Limit).ToList();
             }
 
-            return await Task.FromResult(ret);
+            return ret;
         }
 
         public async Task<IList<ContractOperation>> GetContractOperationsAsync(long id)
@@ -256,7 +256,7 @@ namespace Allabex.Orchard.Modules.Mss.Services
         /// </summary>
         /// <param name="arendator">Контрагент</param>
         /// <returns>Список договоров арендатора</returns>
-        private async Task<IList<Contract>> getGontractsByArendatorAsync(Arendator arendator)
+        private async Task<IList<Contract>> getContractsByArendatorAsync(Arendator arendator)
         {
             IList<Contract> ret;
             if (!String.IsNullOrEmpty(arendator.Ogrn))
